@@ -12,7 +12,6 @@ using TrackIt.Core.DataAccess;
 using TrackIt.Core.SystemNotification;
 using TrackIt.Utility.Common;
 using TrackIt.Utility.Common.Logging;
-using TrackIt.Core.BOM.SystemLog;
 using TrackIt.Core.Configuration;
 
 namespace TrackIt.Business.ChangeManagement

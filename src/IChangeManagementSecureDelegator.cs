@@ -10,7 +10,6 @@ using TrackIt.Core.Credential;
 using TrackIt.Core.Localization;
 using TrackIt.Core.Configuration;
 using TrackIt.Core.BOM.ChangeManagement;
-using TrackIt.Core.BOM.Authentication;
 using TrackIt.Core.BOM.Administration;
 using TrackIt.Utility.Common;
 

@@ -66,8 +66,8 @@ namespace TrackIt.Business.ChangeManagement
             set
             {
                 _requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, "enable", value.ToString());
-                // The flag key here is the parameter name "notifications". SaveChangesCore never
-                // checks this key, so an enable change is not merged on save.
+                // The flag key here is the parameter name "notifications", which SaveChangesCore
+                // checks to merge an enable change on save.
                 ConfigurationUpdateFlags[NotificationsParameterName] = true;
             }
         }
@@ -139,6 +139,11 @@ namespace TrackIt.Business.ChangeManagement
                 requestForChangeConfig.SetParameterAttributeValue(MonitoringCycleParameterName, MonitoringThreadThresholdDaysAttributeName, MonitoringThreshold.Days.ToString());
                 requestForChangeConfig.SetParameterAttributeValue(MonitoringCycleParameterName, MonitoringThreadThresholdHoursAttributeName, MonitoringThreshold.Hours.ToString());
                 requestForChangeConfig.SetParameterAttributeValue(MonitoringCycleParameterName, MonitoringThreadThresholdMinutesAttributeName, MonitoringThreshold.Minutes.ToString());
+            }
+
+            if (ConfigurationUpdateFlags[NotificationsParameterName])
+            {
+                requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, "enable", EnableNotifications.ToString());
             }
 
             if (ConfigurationUpdateFlags[NotificationsTypeAttributName])
