@@ -127,6 +127,7 @@ namespace TrackIt.Core.SystemNotification
                 mailMessage.Body = message.Body;
                 mailMessage.IsBodyHtml = message.IsBodyHtml;
                 mailMessage.BodyEncoding = Encoding.UTF8;
+                mailMessage.BodyTransferEncoding = System.Net.Mime.TransferEncoding.EightBit;
                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
                 smtpClient.PickupDirectoryLocation = Path.GetFullPath(PickupDirectory);
                 smtpClient.Send(mailMessage);
