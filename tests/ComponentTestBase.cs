@@ -41,8 +41,6 @@ namespace TrackIt.Business.ChangeManagement.Tests
         {
             Service.Dispose();
             Session.Dispose();
-            ResetFactory();
-            RampComponentConfiguration.ConfigurationDirectory = AppContext.BaseDirectory;
             Directory.Delete(Folder, true);
         }
 

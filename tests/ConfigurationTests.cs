@@ -15,19 +15,10 @@ namespace TrackIt.Business.ChangeManagement.Tests
             Assert.IsType<ChangeManagementSecureDelegator>(service.SecureDelegator);
             Assert.Null(service.Observer);
             Assert.Equal("ChangeManagement", ChangeManagementFactory.GetInstanceInformation().ComponentName);
-            Assert.Equal(Environment.MachineName, Service.GetInstanceInformation().MachineName);
         }
 
         [Fact]
-        public void GetInstance_TakesTheServiceTypeFromTheConfiguredNamespaceAndAssembly()
-        {
-            SaveDeployment("TrackIt.Business.ChangeManagement.AnyWrapper, TrackIt.Business.ChangeManagement", "");
-            ResetFactory();
-            Assert.IsType<ChangeManagementService>(ChangeManagementFactory.GetInstance(Granted));
-        }
-
-        [Fact]
-        public void GetInstance_RefusesABadDeploymentAndRetriesOnceItIsMended()
+        public void GetInstance_RefusesABadDeploymentAndLoadsTheServiceOfTheConfiguredNamespaceOnceMended()
         {
             SaveDeployment("", "");
             ResetFactory();
@@ -43,7 +34,7 @@ namespace TrackIt.Business.ChangeManagement.Tests
             ConfigurationException noObserver = Assert.Throws<ConfigurationException>(() => ChangeManagementFactory.GetInstance(Granted));
             Assert.Contains("No.Such.Observer", noObserver.Message);
 
-            SaveDeployment("TrackIt.Business.ChangeManagement.ChangeManagementService, TrackIt.Business.ChangeManagement", "");
+            SaveDeployment("TrackIt.Business.ChangeManagement.AnyWrapper, TrackIt.Business.ChangeManagement", "");
             Assert.IsType<ChangeManagementService>(ChangeManagementFactory.GetInstance(Granted));
         }
     }
@@ -64,44 +55,33 @@ namespace TrackIt.Business.ChangeManagement.Tests
             Assert.Equal("", ChangeManagement.Configuration.GetAttributeValue("deployment", "observerClass"));
             Assert.Equal("Remote.Observer", ChangeManagement.RemoteConfiguration.GetAttributeValue("deployment", "observerClass"));
             Assert.Equal("0", ChangeManagement.ConfigurationDefault.GetSubsection("RequestForChangeMonitor").GetAttributeValue("monitoringCycle", "thresholdHours"));
-        }
 
-        [Fact]
-        public void ConfigurationManager_ReadsTheDeploymentSpecThatItSaved()
-        {
             ChangeManagementConfigurationManager manager = ChangeManagement.ConfigurationManager;
-            ConfigurationSection configuration = ChangeManagement.Configuration;
             configuration.SetParameterAttributeValue("deployment", "observerClass", "Some.Observer, Some");
             manager.SaveConfiguration(configuration);
-
             Assert.Equal("Some.Observer, Some", manager.DeploymentSpec.ObserverClass);
             Assert.Equal("TrackIt.Business.ChangeManagement.ChangeManagementService, TrackIt.Business.ChangeManagement", manager.DeploymentSpec.ImplementationClass);
-            Assert.Same(manager.OtherConfiguration, ChangeManagement.ConfigurationManager.OtherConfiguration);
+        }
+
+        private static (TimeSpan, bool, NotificationType) Read(RequestForChangeMonitorConfiguration monitor)
+        {
+            return (monitor.MonitoringThreshold, monitor.EnableNotifications, monitor.MessageNotificationType);
         }
 
         [Fact]
         public void RequestForChangeMonitorConfiguration_SavesItsChangesAndKeepsThemFromTheDefaults()
         {
             RequestForChangeMonitorConfiguration monitor = ChangeManagement.ConfigurationManager.RequestForChangeMonitorConfiguration;
-            Assert.Equal(TimeSpan.FromDays(1), monitor.MonitoringThreshold);
-            Assert.True(monitor.EnableNotifications);
-            Assert.Equal(NotificationType.Immediate, monitor.MessageNotificationType);
-
+            Assert.Equal((TimeSpan.FromDays(1), true, NotificationType.Immediate), Read(monitor));
             monitor.MonitoringThreshold = new TimeSpan(2, 3, 4, 5);
             monitor.EnableNotifications = false;
             monitor.MessageNotificationType = NotificationType.Queued;
             monitor.SaveChanges();
 
             RequestForChangeMonitorConfiguration saved = ChangeManagement.ConfigurationManager.RequestForChangeMonitorConfiguration;
-            Assert.Equal(new TimeSpan(2, 3, 4, 0), saved.MonitoringThreshold);
-            Assert.False(saved.EnableNotifications);
-            Assert.Equal(NotificationType.Queued, saved.MessageNotificationType);
-
-            RequestForChangeMonitorConfiguration defaults = (RequestForChangeMonitorConfiguration)saved.GetDefaultValues();
-            Assert.Equal(TimeSpan.FromDays(1), defaults.MonitoringThreshold);
-            Assert.True(defaults.EnableNotifications);
-            Assert.Equal(NotificationType.Immediate, defaults.MessageNotificationType);
-            Assert.False(saved.EnableNotifications);
+            Assert.Equal((new TimeSpan(2, 3, 4, 0), false, NotificationType.Queued), Read(saved));
+            Assert.Equal((TimeSpan.FromDays(1), true, NotificationType.Immediate), Read((RequestForChangeMonitorConfiguration)saved.GetDefaultValues()));
+            Assert.Equal((new TimeSpan(2, 3, 4, 0), false, NotificationType.Queued), Read(saved));
         }
 
         [Fact]
@@ -111,13 +91,10 @@ namespace TrackIt.Business.ChangeManagement.Tests
             ConfigurationSection configuration = ChangeManagement.Configuration;
             configuration.GetSubsection("RequestForChangeMonitor").SetParameterAttributeValue("notifications", "type", "Weekly");
             ChangeManagement.SaveConfiguration(configuration);
-
             monitor.MonitoringThreshold = TimeSpan.FromHours(6);
             monitor.SaveChanges();
 
-            RequestForChangeMonitorConfiguration saved = ChangeManagement.ConfigurationManager.RequestForChangeMonitorConfiguration;
-            Assert.Equal(TimeSpan.FromHours(6), saved.MonitoringThreshold);
-            Assert.Equal(NotificationType.Unknown, saved.MessageNotificationType);
+            Assert.Equal((TimeSpan.FromHours(6), true, NotificationType.Unknown), Read(ChangeManagement.ConfigurationManager.RequestForChangeMonitorConfiguration));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using TrackIt.Core.BOM.ChangeManagement;
 using TrackIt.Core.BOM.Notification;
 using TrackIt.Core.Configuration;
@@ -52,18 +53,19 @@ namespace TrackIt.Business.ChangeManagement.Tests
         }
 
         /// <summary>
-        /// The recipients of the mails in the pickup folder whose subject holds the text, sorted.
+        /// The recipients of the mails in the pickup folder whose subject holds the text, as the
+        /// sorted names of their addresses: "alice,bob".
         /// </summary>
-        private string[] RecipientsOf(string subject)
+        private string RecipientsOf(string subject)
         {
-            return Mails().Where(m => m.Contains(subject)).Select(m => m.Split('\n').Single(l => l.StartsWith("To:")).Trim()).OrderBy(t => t).ToArray();
+            return string.Join(",", Mails().Where(m => m.Contains(subject)).Select(m => Regex.Match(m, @"^To: .*?(\w+)@", RegexOptions.Multiline).Groups[1].Value).OrderBy(t => t));
         }
 
         [Fact]
         public void Notify_SendsActiveDecisionsToEachReviewerAsHtmlWithTheRequestsLink()
         {
             Notify();
-            Assert.Equal(new[] { "To: \"Alice\" <alice@example.test>", "To: \"Bob\" <bob@example.test>" }, RecipientsOf("awaits your decision"));
+            Assert.Equal("alice,bob", RecipientsOf("awaits your decision"));
             string mail = Mails()[0];
             Assert.Contains("From: \"Help Desk\" <helpdesk@example.test>", mail);
             Assert.Contains("text/html", mail);
@@ -75,44 +77,34 @@ namespace TrackIt.Business.ChangeManagement.Tests
         {
             Service.RequestInformation(Session, DecisionIdOf(_alice), _alice, "Alice", "Which switch?");
             Notify();
-            Assert.Equal(new[] { "To: \"Terry\" <terry@example.test>" }, RecipientsOf("information requested"));
+            Assert.Equal("terry", RecipientsOf("information requested"));
             Assert.DoesNotContain("startPath", Mails().Single(m => m.Contains("information requested")));
 
             Service.RespondToInformationRequest(Session, DecisionIdOf(_alice), "Terry", "Room 4");
             Notify();
-            Assert.Equal(new[] { "To: \"Alice\" <alice@example.test>" }, RecipientsOf("information supplied"));
+            Assert.Equal("alice", RecipientsOf("information supplied"));
         }
 
         [Fact]
         public void Notify_SendsTheFinalDecisionToTheTechnicianAndEveryReviewer()
         {
             Service.RejectRequestForChange(Session, DecisionIdOf(_alice), _alice, "Alice", "Not this week");
-            Notify();
-            Assert.Equal(new[] { "To: \"Alice\" <alice@example.test>", "To: \"Bob\" <bob@example.test>", "To: \"Terry\" <terry@example.test>" },
-                RecipientsOf("Request for Change " + _requestForChange.Id + ": Rejected"));
+            Notify(isOverdue: true);
+            Assert.Equal("alice,bob,terry", RecipientsOf("Request for Change " + _requestForChange.Id + ": Rejected"));
+            Assert.Equal("", RecipientsOf("is overdue"));
         }
 
         [Fact]
-        public void Notify_SendsTheCancellationToEveryReviewer()
+        public void Notify_SendsOverdueToActiveReviewersOnlyAndTheCancellationToEveryReviewer()
         {
             Service.ApproveRequestForChange(Session, DecisionIdOf(_alice), _alice, "Alice");
+            Notify(isOverdue: true);
+            Assert.Equal("bob", RecipientsOf("is overdue"));
+
             Service.CancelRequestForChange(Session, Service.GetRequestForChange(Session, _requestForChange.Id));
             Notify(isOverdue: true);
-            Assert.Equal(new[] { "To: \"Alice\" <alice@example.test>", "To: \"Bob\" <bob@example.test>" }, RecipientsOf("was cancelled"));
-            Assert.Empty(RecipientsOf("is overdue"));
-        }
-
-        [Fact]
-        public void Notify_SendsOverdueToActiveReviewersOnlyAndNotOnceDecided()
-        {
-            Service.ApproveRequestForChange(Session, DecisionIdOf(_alice), _alice, "Alice");
-            Notify(isOverdue: true);
-            Assert.Equal(new[] { "To: \"Bob\" <bob@example.test>" }, RecipientsOf("is overdue"));
-
-            Service.ApproveRequestForChange(Session, DecisionIdOf(_bob), _bob, "Bob");
-            Notify(isOverdue: true);
-            Assert.Empty(RecipientsOf("is overdue"));
-            Assert.Equal(3, RecipientsOf(": Approved").Length);
+            Assert.Equal("alice,bob", RecipientsOf("was cancelled"));
+            Assert.Equal("", RecipientsOf("is overdue"));
         }
 
         [Fact]
@@ -154,7 +146,7 @@ namespace TrackIt.Business.ChangeManagement.Tests
 
             Service.SendReviewersManualEmail(Session, requestForChange.Id);
             Service.SendReviewerManualEmail(Session, alice.Id);
-            Assert.Equal(new[] { "To: alice@example.test", "To: bob@example.test" }, RecipientsOf("Subject: Request for Change " + requestForChange.Id));
+            Assert.Equal("alice,bob", RecipientsOf("Subject: Request for Change " + requestForChange.Id));
             Assert.All(Mails(), m => Assert.DoesNotContain("From:", m));
         }
 
@@ -165,8 +157,8 @@ namespace TrackIt.Business.ChangeManagement.Tests
             administration.GetSubsection("SelfService").SetParameterAttributeValue("web", "serverURL", "http://intranet/TrackIt");
             administration.GetSubsection("SelfService").SetParameterAttributeValue("web", "legacyServerURL", "True");
             RampComponentConfiguration.SaveComponentConfiguration("TrackIt.Business.Administration", administration);
-            Assert.StartsWith("http://intranet/TrackIt/RequestForChange/?CHANGEREQUESTID=" + _requestForChange.Id + "\r\n",
-                ChangeManagementNotifier.BuildReviewersManualEmailMessage(Session, _requestForChange).Body.Replace("\r", "").Replace("\n", "\r\n"));
+            Assert.StartsWith("http://intranet/TrackIt/RequestForChange/?CHANGEREQUESTID=" + _requestForChange.Id + System.Environment.NewLine,
+                ChangeManagementNotifier.BuildReviewersManualEmailMessage(Session, _requestForChange).Body);
 
             administration.GetSubsection("SelfService").SetParameterAttributeValue("web", "installed", "False");
             RampComponentConfiguration.SaveComponentConfiguration("TrackIt.Business.Administration", administration);

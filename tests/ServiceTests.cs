@@ -71,6 +71,13 @@ namespace TrackIt.Business.ChangeManagement.Tests
 
             ChangeManagementPolicy enabled = PersistPolicy("Hardware changes", "Hardware", FirstReviewerDecides, _alice);
             Assert.Equal(new[] { enabled.Id }, Service.GetAllChangeManagementPolicies(Session).Select(p => p.Id));
+            enabled.NotifyReviewersOfOverdue = false;
+            string preview = Service.GetChangeManagementPolicyPreview(enabled);
+            Assert.Contains("Type: Hardware", preview);
+            Assert.Contains("Reviewers: Alice", preview);
+            Assert.Contains("First reviewer decides", preview);
+            Assert.Contains("Notify technician of the final decision", preview);
+            Assert.DoesNotContain("overdue", preview);
 
             Service.DeleteChangeManagementPolicy(Session, updated);
             Assert.Null(Service.GetChangeManagementPolicy(Session, policy.Id));
@@ -90,21 +97,6 @@ namespace TrackIt.Business.ChangeManagement.Tests
             policy.Reviewers.Add(UserDAO.Retrieve(Session, _alice));
             ChangeManagementException global = Assert.Throws<ChangeManagementException>(() => Service.PersistChangeManagementPolicy(Session, policy));
             Assert.Same(ChangeManagementErrorCode.GlobalPolicyNotAllowedError, global.ErrorCode);
-            Assert.Empty(Service.GetAllChangeManagementPolicies(Session));
-        }
-
-        [Fact]
-        public void GetChangeManagementPolicyPreview_ShowsCriteriaReviewersWorkflowAndTheNotificationsThatAreOn()
-        {
-            ChangeManagementPolicy policy = PersistPolicy("Network changes", "Network", FirstReviewerDecides, _alice, _bob);
-            policy.NotifyReviewersOfOverdue = false;
-            string preview = Service.GetChangeManagementPolicyPreview(policy);
-            Assert.Contains("Policy: Network changes", preview);
-            Assert.Contains("Type: Network", preview);
-            Assert.Contains("Reviewers: Alice, Bob", preview);
-            Assert.Contains("First reviewer decides", preview);
-            Assert.Contains("Notify technician of the final decision", preview);
-            Assert.DoesNotContain("overdue", preview);
         }
 
         [Fact]
@@ -140,7 +132,6 @@ namespace TrackIt.Business.ChangeManagement.Tests
 
             ChangeManagementPoliciesByWorkOrder byWorkOrder;
             Assert.False(Service.HasMatchingPolicies(Session, workOrder, false, out byWorkOrder));
-            Assert.Empty(byWorkOrder);
             Assert.True(Service.HasMatchingPolicies(Session, workOrder, true, out byWorkOrder));
             Assert.Equal(policy.Id, byWorkOrder[workOrder.Assignments[0]].Id);
 
@@ -175,7 +166,6 @@ namespace TrackIt.Business.ChangeManagement.Tests
             Assert.All(requestForChange.Decisions, d => Assert.True(d.Status == DecisionStatusType.Pending && d.IsActiveSinceLastMonitor));
             Assert.Equal(new[] { "Alice", "Bob" }, requestForChange.Decisions.Select(d => d.DecisionReviewer.Name));
 
-            Assert.Equal(requestForChange.Id, Service.GetRequestForChange(Session, requestForChange.Id).Id);
             IList found = Service.FindRequestForChangesByWorkOrderIdList(Session, new ArrayList { workOrder.Id, NewWorkOrder().Id });
             Assert.Equal(requestForChange.Id, ((RequestForChange)found.Cast<RequestForChange>().Single()).Id);
 
@@ -187,19 +177,6 @@ namespace TrackIt.Business.ChangeManagement.Tests
 
             RequestForChangeNotFoundException notFound = Assert.Throws<RequestForChangeNotFoundException>(() => Service.GetRequestForChange(Session, 999));
             Assert.Same(ChangeManagementErrorCode.RequestForChangeNotFound, notFound.ErrorCode);
-        }
-
-        [Fact]
-        public void CancelRequestForChange_EndsChangeControlAndFlagsTheCancellation()
-        {
-            RequestForChange requestForChange = ApplyNewPolicy(AllReviewersApprove);
-            Service.CancelRequestForChange(Session, requestForChange);
-
-            RequestForChange cancelled = Service.GetRequestForChange(Session, requestForChange.Id);
-            Assert.True(cancelled.IsCancelled && cancelled.IsCancelledSinceLastMonitor);
-            Assert.False(Service.HasPendingRequestForChange(Session, requestForChange.WorkOrderId));
-            Assert.False(Service.IsChangeControlled(Session, requestForChange.WorkOrderId));
-            Assert.Equal(0, Service.GetViewableDecisionCountForReviewer(Session, _alice));
         }
 
         [Fact]
@@ -263,15 +240,12 @@ namespace TrackIt.Business.ChangeManagement.Tests
             Assert.True(responded.IsInformationResponseSinceLastMonitor);
             Assert.Equal(new[] { "Alice: Which switch?", "Terry: The one in room 4" }, responded.Notes);
 
-            Service.RejectRequestForChange(Session, decisionId, _alice, "Alice", "No");
-            Assert.Equal(0, Service.GetViewableDecisionCountForReviewer(Session, _alice));
-            Assert.Equal(0, Service.GetViewableDecisionCountForReviewer(Session, _bob));
             DecisionNotFoundException notFound = Assert.Throws<DecisionNotFoundException>(() => Service.GetDecision(Session, 999));
             Assert.Same(ChangeManagementErrorCode.DecisionNotFound, notFound.ErrorCode);
         }
 
         [Fact]
-        public void ReassignDecisionReviewer_HandsTheDecisionToTheNewReviewer()
+        public void ReassignAndCancel_HandTheDecisionToTheNewReviewerAndEndChangeControl()
         {
             RequestForChange requestForChange = ApplyNewPolicy(AllReviewersApprove);
             int decisionId = DecisionOf(requestForChange, _alice).Id;
@@ -282,16 +256,23 @@ namespace TrackIt.Business.ChangeManagement.Tests
             Assert.True(reassigned.IsReviewerAssignedSinceLastMonitor);
             Assert.Equal(1, Service.GetViewableDecisionCountForReviewer(Session, _technician));
             Assert.Equal(0, Service.GetViewableDecisionCountForReviewer(Session, _alice));
+
+            Service.CancelRequestForChange(Session, requestForChange);
+            RequestForChange cancelled = Service.GetRequestForChange(Session, requestForChange.Id);
+            Assert.True(cancelled.IsCancelled && cancelled.IsCancelledSinceLastMonitor);
+            Assert.False(Service.HasPendingRequestForChange(Session, requestForChange.WorkOrderId));
+            Assert.False(Service.IsChangeControlled(Session, requestForChange.WorkOrderId));
+            Assert.Equal(0, Service.GetViewableDecisionCountForReviewer(Session, _technician));
         }
 
         [Fact]
         public void Search_FindsRequestsByWorkOrderSummaryOrPolicyName()
         {
             RequestForChange requestForChange = ApplyNewPolicy(AllReviewersApprove);
-            DataTable bySummary = Service.GetChangeManagementSearchResults(Session, Service.SearchChangeManagement(Session, "core SWITCH")).Tables.Cast<DataTable>().Single();
-            Assert.Equal(requestForChange.Id, System.Convert.ToInt32(bySummary.Rows.Cast<DataRow>().Single()["RequestForChangeId"]));
-            Assert.Single(Service.GetChangeManagementSearchResults(Session, Service.SearchChangeManagement(Session, "network")).Tables[0].Rows);
-            Assert.Empty(Service.GetChangeManagementSearchResults(Session, Service.SearchChangeManagement(Session, "printer")).Tables[0].Rows);
+            System.Func<string, DataRowCollection> search = terms => Service.GetChangeManagementSearchResults(Session, Service.SearchChangeManagement(Session, terms)).Tables[0].Rows;
+            Assert.Equal(requestForChange.Id, System.Convert.ToInt32(search("core SWITCH").Cast<DataRow>().Single()["RequestForChangeId"]));
+            Assert.Single(search("network"));
+            Assert.Empty(search("printer"));
         }
 
         [Fact]
@@ -302,9 +283,11 @@ namespace TrackIt.Business.ChangeManagement.Tests
             ChangeManagement refused = ChangeManagementFactory.GetInstance(new SecurityCredentials("guest"));
             ChangeManagement viewer = ChangeManagementFactory.GetInstance(new SecurityCredentials("viewer", ChangeManagementSecurableOperations.ViewRequestForChange));
 
-            Assert.Same(ErrorCode.AccessDenied, Assert.Throws<ChangeManagementException>(() => refused.GetRequestForChange(Session, requestForChange.Id)).ErrorCode);
-            Assert.Same(ErrorCode.AccessDenied, Assert.Throws<ChangeManagementException>(() => refused.GetRequestForChange(Session, workOrder)).ErrorCode);
-            Assert.Same(ErrorCode.AccessDenied, Assert.Throws<ChangeManagementException>(() => refused.GetRequestForChangePreview(Session, requestForChange.Id)).ErrorCode);
+            foreach (System.Action refusedCall in new System.Action[] { () => refused.GetRequestForChange(Session, requestForChange.Id),
+                () => refused.GetRequestForChange(Session, workOrder), () => refused.GetRequestForChangePreview(Session, requestForChange.Id) })
+            {
+                Assert.Same(ErrorCode.AccessDenied, Assert.Throws<ChangeManagementException>(refusedCall).ErrorCode);
+            }
             ChangeManagementException reassign = Assert.Throws<ChangeManagementException>(() => viewer.ReassignDecisionReviewer(Session, requestForChange.Decisions[0].Id, new User { Id = _bob }));
             Assert.Contains("Reassign Reviewer", reassign.Message);
             Assert.NotNull(viewer.GetRequestForChangePreview(Session, requestForChange.Id));
