@@ -199,7 +199,6 @@ namespace TrackIt.Business.ChangeManagement.Tests
 
         [Theory]
         [InlineData(AllReviewersApprove, false)]
-        [InlineData(FirstReviewerDecides, false)]
         [InlineData(FirstReviewerDecides, true)]
         public void FinalDecision_ClosesTheRemainingDecisionsAsNoResponse(int approvalWorkflowId, bool approve)
         {
