@@ -456,10 +456,13 @@ namespace TrackIt.Business.ChangeManagement
                     if (_observerClassType != null)
                     {
                         // One observer object is created lazily and then shared by every instance
-                        // this factory creates.
-                        if (Observer == null)
+                        // this factory creates; the lock keeps concurrent first calls to one.
+                        lock (FactoryInitializationLock)
                         {
-                            Observer = (AbstractChangeManagementObserver)Activator.CreateInstance(_observerClassType);
+                            if (Observer == null)
+                            {
+                                Observer = (AbstractChangeManagementObserver)Activator.CreateInstance(_observerClassType);
+                            }
                         }
                         wrapperImplementation.Observer = Observer;
                     }
