@@ -271,7 +271,7 @@ namespace TrackIt.Business.ChangeManagement
         /// </summary>
         private static Message BuildReviewerManualEmailMessage(DBSession dbSession, RequestForChange requestForChange, ToAddressCollection toAddresses)
         {
-            Template template = GetTemplate(dbSession, "ManualRequestForChange", RecipientType.HelpDeskResource);
+            Template template = GetTemplate(dbSession, ChangeManagementConstants.ManualRequestForChangeTemplateName, RecipientType.HelpDeskResource);
 
             WorkOrder workOrder;
             using (HelpDesk.HelpDesk helpDesk = HelpDeskFactory.GetInstance(dbSession.Credentials))
@@ -369,7 +369,7 @@ namespace TrackIt.Business.ChangeManagement
 
         private void NotifyTechnicianOfFinalDecision()
         {
-            Template template = GetTemplate(DBSession, "FinalDecision", RecipientType.Standard);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.FinalDecisionTemplateName, RecipientType.Standard);
             // If the Technician lookup failed, null is passed on, and TryNotifyTechnician decides
             // what happens then.
             TryNotifyTechnician(Technician, template);
@@ -383,7 +383,7 @@ namespace TrackIt.Business.ChangeManagement
 
         private void NotifyTechnicianOfInformationRequest()
         {
-            Template template = GetTemplate(DBSession, "InformationRequest", RecipientType.Standard);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.InformationRequestTemplateName, RecipientType.Standard);
             TryNotifyTechnician(Technician, template);
         }
 
@@ -400,7 +400,7 @@ namespace TrackIt.Business.ChangeManagement
 
         private void NotifyReviewerOfActive(Decision decision)
         {
-            Template template = GetTemplate(DBSession, "ActiveDecision", RecipientType.HelpDeskResource);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.ActiveDecisionTemplateName, RecipientType.HelpDeskResource);
             NotifyReviewer(decision, template);
         }
 
@@ -417,7 +417,7 @@ namespace TrackIt.Business.ChangeManagement
             decisionCollections.Add(_requestForChange.ActiveDecisions);
             decisionCollections.Add(_requestForChange.DecidedDecisions);
 
-            Template template = GetTemplate(DBSession, "CancelledRequestForChange", RecipientType.HelpDeskResource);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.CancelledRequestForChangeTemplateName, RecipientType.HelpDeskResource);
             NotifyReviewers(decisionCollections, template);
         }
 
@@ -432,7 +432,7 @@ namespace TrackIt.Business.ChangeManagement
             decisionCollections.Add(_requestForChange.ActiveDecisions);
             decisionCollections.Add(_requestForChange.DecidedDecisions);
 
-            Template template = GetTemplate(DBSession, "FinalDecision", RecipientType.HelpDeskResource);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.FinalDecisionTemplateName, RecipientType.HelpDeskResource);
             NotifyReviewers(decisionCollections, template);
         }
 
@@ -444,7 +444,7 @@ namespace TrackIt.Business.ChangeManagement
 
         private void NotifyReviewerOfInformationResponse(Decision decision)
         {
-            Template template = GetTemplate(DBSession, "InformationResponse", RecipientType.HelpDeskResource);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.InformationResponseTemplateName, RecipientType.HelpDeskResource);
             NotifyReviewer(decision, template);
         }
 
@@ -463,7 +463,7 @@ namespace TrackIt.Business.ChangeManagement
             ICollection<DecisionCollection> decisionCollections = new List<DecisionCollection>();
             decisionCollections.Add(_requestForChange.ActiveDecisions);
 
-            Template template = GetTemplate(DBSession, "OverdueRequestForChange", RecipientType.HelpDeskResource);
+            Template template = GetTemplate(DBSession, ChangeManagementConstants.OverdueRequestForChangeTemplateName, RecipientType.HelpDeskResource);
             NotifyReviewers(decisionCollections, template);
         }
 
