@@ -134,12 +134,8 @@ namespace TrackIt.Business.ChangeManagement
         public abstract void PrePersistChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy);
         public abstract void PostPersistChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy);
 
-        /// <summary>
-        /// The parameter is named workOrderLifecyclePolicy but its type is ChangeManagementPolicy,
-        /// matching the service method it mirrors.
-        /// </summary>
-        public abstract void PreDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy);
-        public abstract void PostDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy);
+        public abstract void PreDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy);
+        public abstract void PostDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy);
 
         public abstract void PreGetDecision(DBSession dbSession, Int32 decisionId);
         public abstract void PostGetDecision(DBSession dbSession, Int32 decisionId);

@@ -211,7 +211,7 @@ namespace TrackIt.Business.ChangeManagement
         public abstract void PersistChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy);
        
         [ComponentMethodType("visible")]
-        public abstract void DeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy);
+        public abstract void DeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy);
         
         [ComponentMethodType("visible")]
         public abstract Decision GetDecision(DBSession dbSession, int decisionId);

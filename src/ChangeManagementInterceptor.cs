@@ -237,10 +237,10 @@ namespace TrackIt.Business.ChangeManagement
             if (Observer != null) Observer.PostPersistChangeManagementPolicy(dbSession, changeManagementPolicy);
         }
 
-        public override void DeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy) {
-            if (Observer != null) Observer.PreDeleteChangeManagementPolicy(dbSession, workOrderLifecyclePolicy);
-            SecureDelegator.DeleteChangeManagementPolicy(_credentials, dbSession, workOrderLifecyclePolicy);
-            if (Observer != null) Observer.PostDeleteChangeManagementPolicy(dbSession, workOrderLifecyclePolicy);
+        public override void DeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy) {
+            if (Observer != null) Observer.PreDeleteChangeManagementPolicy(dbSession, changeManagementPolicy);
+            SecureDelegator.DeleteChangeManagementPolicy(_credentials, dbSession, changeManagementPolicy);
+            if (Observer != null) Observer.PostDeleteChangeManagementPolicy(dbSession, changeManagementPolicy);
         }
 
         public override Decision GetDecision(DBSession dbSession, Int32 decisionId) {

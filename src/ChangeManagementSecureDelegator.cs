@@ -258,9 +258,9 @@ namespace TrackIt.Business.ChangeManagement
             ChangeManagementPolicyDAO.Persist(dbSession, changeManagementPolicy);
         }
 
-        public void DeleteChangeManagementPolicy(SecurityCredentials credentials, DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy)
+        public void DeleteChangeManagementPolicy(SecurityCredentials credentials, DBSession dbSession, ChangeManagementPolicy changeManagementPolicy)
         {
-            ChangeManagementPolicyDAO.Delete(dbSession, workOrderLifecyclePolicy);
+            ChangeManagementPolicyDAO.Delete(dbSession, changeManagementPolicy);
         }
 
         public ChangeManagementPolicyCollection GetAllChangeManagementPolicies(SecurityCredentials credentials, DBSession session)

@@ -87,7 +87,7 @@ namespace TrackIt.Business.ChangeManagement
         /// </summary>
         ChangeManagementPolicy BuildChangeManagementPolicy( SecurityCredentials credentials );
         void PersistChangeManagementPolicy( SecurityCredentials credentials, DBSession dbSession, ChangeManagementPolicy changeManagementPolicy );
-        void DeleteChangeManagementPolicy( SecurityCredentials credentials, DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy );
+        void DeleteChangeManagementPolicy( SecurityCredentials credentials, DBSession dbSession, ChangeManagementPolicy changeManagementPolicy );
         Decision GetDecision( SecurityCredentials credentials, DBSession dbSession, int decisionId );
         SearchHandler SearchChangeManagement( SecurityCredentials credentials, DBSession session, string searchTerms );
         /// <summary>

@@ -80,8 +80,8 @@ namespace TrackIt.Business.ChangeManagement.Tests
         public override void PostBuildChangeManagementPolicy() => Record();
         public override void PrePersistChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy) => Record();
         public override void PostPersistChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy) => Record();
-        public override void PreDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy) => Record();
-        public override void PostDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy workOrderLifecyclePolicy) => Record();
+        public override void PreDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy) => Record();
+        public override void PostDeleteChangeManagementPolicy(DBSession dbSession, ChangeManagementPolicy changeManagementPolicy) => Record();
         public override void PreGetDecision(DBSession dbSession, int decisionId) => Record();
         public override void PostGetDecision(DBSession dbSession, int decisionId) => Record();
         public override void PreSearchChangeManagement(DBSession session, string searchTerms) => Record();
