@@ -18,7 +18,7 @@ namespace TrackIt.Business.ChangeManagement
         private const string MonitoringThreadThresholdMinutesAttributeName = "thresholdMinutes";
         private const string MonitoringThreadThresholdPropertyName = "MonitoringThreshold";
         private const string NotificationsParameterName = "notifications";
-        private const string NotificationsTypeAttributName = "type";
+        private const string NotificationsTypeAttributeName = "type";
 
         private ConfigurationSection _requestForChangeConfig = null;
 
@@ -79,7 +79,7 @@ namespace TrackIt.Business.ChangeManagement
         {
             get
             {
-                string messageNotificationTypeString = _requestForChangeConfig.GetAttributeValue(NotificationsParameterName, NotificationsTypeAttributName);
+                string messageNotificationTypeString = _requestForChangeConfig.GetAttributeValue(NotificationsParameterName, NotificationsTypeAttributeName);
                 try
                 {
                     // Any value that fails to parse, such as an empty or unknown name, gives
@@ -94,10 +94,10 @@ namespace TrackIt.Business.ChangeManagement
             }
             set
             {
-                _requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, NotificationsTypeAttributName, value.ToString());
+                _requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, NotificationsTypeAttributeName, value.ToString());
                 // The flag key is the attribute name "type", which is the key SaveChangesCore
                 // checks.
-                ConfigurationUpdateFlags[NotificationsTypeAttributName] = true;
+                ConfigurationUpdateFlags[NotificationsTypeAttributeName] = true;
             }
         }
 
@@ -146,9 +146,9 @@ namespace TrackIt.Business.ChangeManagement
                 requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, "enable", EnableNotifications.ToString());
             }
 
-            if (ConfigurationUpdateFlags[NotificationsTypeAttributName])
+            if (ConfigurationUpdateFlags[NotificationsTypeAttributeName])
             {
-                requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, NotificationsTypeAttributName, MessageNotificationType.ToString());
+                requestForChangeConfig.SetParameterAttributeValue(NotificationsParameterName, NotificationsTypeAttributeName, MessageNotificationType.ToString());
             }
         }
         #endregion Overloads
