@@ -167,8 +167,7 @@ namespace TrackIt.Business.ChangeManagement
                 decision.DecisionReviewer.TryGetEmailAddress(out toAddress);
             }
 
-            Message message = BuildReviewerManualEmailMessage(dbSession, decision.RequestForChange, ToAddressCollection.ConvertToCollection(toAddress));
-            return message; 
+            return BuildReviewerManualEmailMessage(dbSession, decision.RequestForChange, ToAddressCollection.ConvertToCollection(toAddress));
         }
 
         /// <summary>
@@ -210,8 +209,7 @@ namespace TrackIt.Business.ChangeManagement
                 }
             }
 
-            Message message = BuildReviewerManualEmailMessage(dbSession, requestForChange, toAddresses);
-            return message;
+            return BuildReviewerManualEmailMessage(dbSession, requestForChange, toAddresses);
         }
 
         /// <summary>
@@ -253,8 +251,7 @@ namespace TrackIt.Business.ChangeManagement
             }
 
             messageBuilder = new HtmlDecorator(messageBuilder);
-            Message message = messageBuilder.BuildMessage();
-            return message;
+            return messageBuilder.BuildMessage();
         }
 
         /// <summary>
@@ -284,8 +281,7 @@ namespace TrackIt.Business.ChangeManagement
             //Append Make a decision URL to the email for minimal overhead with self service
             messageBuilder = new DecisionLinkDecorator(messageBuilder, false, requestForChange);
             
-            Message message = messageBuilder.BuildMessage();
-            return message;
+            return messageBuilder.BuildMessage();
         }
 
         #region Private Methods
@@ -389,13 +385,11 @@ namespace TrackIt.Business.ChangeManagement
 
         private bool ShouldNotifyReviewerOfActive(Decision decision)
         {
-            bool isActiveSinceLastMonitor = decision.IsActiveSinceLastMonitor;
             // Reassigning a reviewer counts as newly active only while the decision is still
             // active, so a reassigned decision that is already decided sends nothing.
             bool hasReviewerChanged = (decision.IsReviewerAssignedSinceLastMonitor && decision.IsActive);
-            bool shouldNotifyReviewerOfActive = ((ChangeManagementPolicy.NotifyReviewersOfActive == true) &&
-                                                 ((isActiveSinceLastMonitor == true) || (hasReviewerChanged == true)));
-            return shouldNotifyReviewerOfActive;
+            return ((ChangeManagementPolicy.NotifyReviewersOfActive == true) &&
+                    ((decision.IsActiveSinceLastMonitor == true) || (hasReviewerChanged == true)));
         }
 
         private void NotifyReviewerOfActive(Decision decision)

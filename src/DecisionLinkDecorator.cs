@@ -103,8 +103,7 @@ namespace TrackIt.Business.ChangeManagement
             {
                 // Without a URL, a localized notice is added at the end instead, so the message
                 // still goes out.
-                string msg = Localization.GetDefaultLocalizer()[CanNotDetermineWebURLMetadataId];
-                message.Body = message.Body + Environment.NewLine + msg + Environment.NewLine;
+                message.Body = message.Body + Environment.NewLine + Localization.GetDefaultLocalizer()[CanNotDetermineWebURLMetadataId] + Environment.NewLine;
             }
 
             return message;
@@ -113,8 +112,7 @@ namespace TrackIt.Business.ChangeManagement
 
         private string ConvertURLToAnchor(string webURL)
         {
-            string requestForChangeLink = string.Format(@"<A HREF=""{0}""> {1} </A>", webURL, Localization.GetDefaultLocalizer()[ClickHereLinkMetadataId]);
-            return requestForChangeLink;
+            return string.Format(@"<A HREF=""{0}""> {1} </A>", webURL, Localization.GetDefaultLocalizer()[ClickHereLinkMetadataId]);
         }
 
         /// <summary>

@@ -39,9 +39,7 @@ namespace TrackIt.Business.ChangeManagement
                 int thresholdHours = int.Parse(_requestForChangeConfig.GetAttributeValue(MonitoringCycleParameterName, MonitoringThreadThresholdHoursAttributeName));
                 int thresholdMinutes = int.Parse(_requestForChangeConfig.GetAttributeValue(MonitoringCycleParameterName, MonitoringThreadThresholdMinutesAttributeName));
 
-                TimeSpan monitoringThreshold = new TimeSpan(thresholdDays, thresholdHours, thresholdMinutes, 0);
-
-                return monitoringThreshold;
+                return new TimeSpan(thresholdDays, thresholdHours, thresholdMinutes, 0);
             }
             set
             {
